@@ -1,0 +1,8 @@
+namespace DbcEditor.Backend.Startup;
+
+internal enum BackendTransport
+{
+    Tcp,
+    NamedPipe,
+    UnixSocket
+}

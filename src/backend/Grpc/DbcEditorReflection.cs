@@ -1,0 +1,155 @@
+#pragma warning disable 1591, 0612, 3021, 8981
+#region Designer generated code
+
+using pb = global::Google.Protobuf;
+using pbr = global::Google.Protobuf.Reflection;
+namespace DbcEditor.Backend.Grpc {
+#region Static variables
+public static class DbcEditorReflection {
+
+  #region Descriptor
+  private static pbr::FileDescriptor descriptor;
+
+  public static pbr::FileDescriptor Descriptor {
+    get { return descriptor; }
+  }
+
+  static DbcEditorReflection() {
+    byte[] descriptorData = global::System.Convert.FromBase64String(
+        string.Concat(
+          "ChBkYmNfZWRpdG9yLnByb3RvEglkYmNlZGl0b3IiKQoVQ3JlYXRlRGF0YWJh",
+          "c2VSZXF1ZXN0EhAKCGlzX2oxOTM5GAEgASgIIiMKE09wZW5EYXRhYmFzZVJl",
+          "cXVlc3QSDAoEcGF0aBgBIAEoCSKgAQoRT3BlbkRhdGFiYXNlUmVwbHkSEgoK",
+          "c2Vzc2lvbl9pZBgBIAEoCRITCgtzb3VyY2VfcGF0aBgCIAEoCRIQCghpc19q",
+          "MTkzORgDIAEoCBIbChNjYW5fc2F2ZV9sb3NzbGVzc2x5GAQgASgIEhsKE3Nh",
+          "dmVfc2FmZXR5X21lc3NhZ2UYBSABKAkSFgoOcGFyc2Vfd2FybmluZ3MYBiAD",
+          "KAkiLAoWRGF0YWJhc2VTdW1tYXJ5UmVxdWVzdBISCgpzZXNzaW9uX2lkGAEg",
+          "ASgJIqIBChREYXRhYmFzZVN1bW1hcnlSZXBseRISCgpzZXNzaW9uX2lkGAEg",
+          "ASgJEhMKC3NvdXJjZV9wYXRoGAIgASgJEhUKDW1lc3NhZ2VfY291bnQYAyAB",
+          "KAUSEAoIaXNfajE5MzkYBCABKAgSGwoTY2FuX3NhdmVfbG9zc2xlc3NseRgF",
+          "IAEoCBIbChNzYXZlX3NhZmV0eV9tZXNzYWdlGAYgASgJIucBChNEYXRhYmFz",
+          "ZVNuYXBzaG90RHRvEhAKCGlzX2oxOTM5GAEgASgIEicKCG1lc3NhZ2VzGAIg",
+          "AygLMhUuZGJjZWRpdG9yLk1lc3NhZ2VEdG8SIQoFbm9kZXMYAyADKAsyEi5k",
+          "YmNlZGl0b3IuTm9kZUR0bxJAChVhdHRyaWJ1dGVfZGVmaW5pdGlvbnMYBCAD",
+          "KAsyIS5kYmNlZGl0b3IuQXR0cmlidXRlRGVmaW5pdGlvbkR0bxIwCgphdHRy",
+          "aWJ1dGVzGAUgAygLMhwuZGJjZWRpdG9yLkF0dHJpYnV0ZVZhbHVlRHRvIikK",
+          "E0xpc3RNZXNzYWdlc1JlcXVlc3QSEgoKc2Vzc2lvbl9pZBgBIAEoCSI8ChFM",
+          "aXN0TWVzc2FnZXNSZXBseRInCghtZXNzYWdlcxgBIAMoCzIVLmRiY2VkaXRv",
+          "ci5NZXNzYWdlRHRvIiYKEExpc3ROb2Rlc1JlcXVlc3QSEgoKc2Vzc2lvbl9p",
+          "ZBgBIAEoCSIzCg5MaXN0Tm9kZXNSZXBseRIhCgVub2RlcxgBIAMoCzISLmRi",
+          "Y2VkaXRvci5Ob2RlRHRvIjMKHUxpc3REYXRhYmFzZUF0dHJpYnV0ZXNSZXF1",
+          "ZXN0EhIKCnNlc3Npb25faWQYASABKAkiTwobTGlzdERhdGFiYXNlQXR0cmli",
+          "dXRlc1JlcGx5EjAKCmF0dHJpYnV0ZXMYASADKAsyHC5kYmNlZGl0b3IuQXR0",
+          "cmlidXRlVmFsdWVEdG8iNQofTGlzdEF0dHJpYnV0ZURlZmluaXRpb25zUmVx",
+          "dWVzdBISCgpzZXNzaW9uX2lkGAEgASgJImEKHUxpc3RBdHRyaWJ1dGVEZWZp",
+          "bml0aW9uc1JlcGx5EkAKFWF0dHJpYnV0ZV9kZWZpbml0aW9ucxgBIAMoCzIh",
+          "LmRiY2VkaXRvci5BdHRyaWJ1dGVEZWZpbml0aW9uRHRvIuMBCgpNZXNzYWdl",
+          "RHRvEgoKAmlkGAEgASgNEgwKBG5hbWUYAiABKAkSCwoDZGxjGAMgASgNEiUK",
+          "B3NpZ25hbHMYBCADKAsyFC5kYmNlZGl0b3IuU2lnbmFsRHRvEhQKDGZyYW1l",
+          "X2Zvcm1hdBgFIAEoCRILCgNicnMYBiABKAgSDwoHdHhfbm9kZRgHIAEoCRIP",
+          "Cgdjb21tZW50GAggASgJEjAKCmF0dHJpYnV0ZXMYCSADKAsyHC5kYmNlZGl0",
+          "b3IuQXR0cmlidXRlVmFsdWVEdG8SEAoIaXNfajE5MzkYCiABKAgimgMKCVNp",
+          "Z25hbER0bxIMCgRuYW1lGAEgASgJEhEKCXN0YXJ0X2JpdBgCIAEoDRIOCgZs",
+          "ZW5ndGgYAyABKA0SEgoKYnl0ZV9vcmRlchgEIAEoCRISCgp2YWx1ZV90eXBl",
+          "GAUgASgJEg4KBmZhY3RvchgGIAEoARIOCgZvZmZzZXQYByABKAESDwoHbWlu",
+          "aW11bRgIIAEoARIPCgdtYXhpbXVtGAkgASgBEgwKBHVuaXQYCiABKAkSEQoJ",
+          "cmVjZWl2ZXJzGAsgASgJEhQKDG11bHRpcGxleGluZxgMIAEoCRIPCgdjb21t",
+          "ZW50GA0gASgJEjAKDXNpZ25hbF92YWx1ZXMYDiADKAsyGS5kYmNlZGl0b3Iu",
+          "U2lnbmFsVmFsdWVEdG8SFAoMbXV4X3NlbGVjdG9yGA8gASgJEjAKCm11eF9y",
+          "YW5nZXMYECADKAsyHC5kYmNlZGl0b3IuU2lnbmFsTXV4UmFuZ2VEdG8SMAoK",
+          "YXR0cmlidXRlcxgRIAMoCzIcLmRiY2VkaXRvci5BdHRyaWJ1dGVWYWx1ZUR0",
+          "byItCg5TaWduYWxWYWx1ZUR0bxINCgV2YWx1ZRgBIAEoBRIMCgR0ZXh0GAIg",
+          "ASgJIi0KEVNpZ25hbE11eFJhbmdlRHRvEgwKBGZyb20YASABKA0SCgoCdG8Y",
+          "AiABKA0icQoHTm9kZUR0bxIVCg1vcmlnaW5hbF9uYW1lGAEgASgJEgwKBG5h",
+          "bWUYAiABKAkSDwoHY29tbWVudBgDIAEoCRIwCgphdHRyaWJ1dGVzGAQgAygL",
+          "MhwuZGJjZWRpdG9yLkF0dHJpYnV0ZVZhbHVlRHRvIsoBChZBdHRyaWJ1dGVE",
+          "ZWZpbml0aW9uRHRvEhUKDW9yaWdpbmFsX25hbWUYASABKAkSDAoEbmFtZRgC",
+          "IAEoCRINCgVvd25lchgDIAEoCRIMCgR0eXBlGAQgASgJEhUKDWRlZmF1bHRf",
+          "dmFsdWUYBSABKAkSDwoHbWluaW11bRgGIAEoCRIPCgdtYXhpbXVtGAcgASgJ",
+          "EjUKC2VudW1fdmFsdWVzGAggAygLMiAuZGJjZWRpdG9yLkF0dHJpYnV0ZUVu",
+          "dW1WYWx1ZUR0byI0ChVBdHRyaWJ1dGVFbnVtVmFsdWVEdG8SDQoFdmFsdWUY",
+          "ASABKAUSDAoEbmFtZRgCIAEoCSIwChFBdHRyaWJ1dGVWYWx1ZUR0bxIMCgRu",
+          "YW1lGAEgASgJEg0KBXZhbHVlGAIgASgJIl4KFlJlcGxhY2VEYXRhYmFzZVJl",
+          "cXVlc3QSEgoKc2Vzc2lvbl9pZBgBIAEoCRIwCghkYXRhYmFzZRgCIAEoCzIe",
+          "LmRiY2VkaXRvci5EYXRhYmFzZVNuYXBzaG90RHRvIicKFFJlcGxhY2VEYXRh",
+          "YmFzZVJlcGx5Eg8KB3N1Y2Nlc3MYASABKAgiUgoUVXBkYXRlTWVzc2FnZVJl",
+          "cXVlc3QSEgoKc2Vzc2lvbl9pZBgBIAEoCRImCgdtZXNzYWdlGAIgASgLMhUu",
+          "ZGJjZWRpdG9yLk1lc3NhZ2VEdG8idwogVXBkYXRlQXR0cmlidXRlRGVmaW5p",
+          "dGlvblJlcXVlc3QSEgoKc2Vzc2lvbl9pZBgBIAEoCRI/ChRhdHRyaWJ1dGVf",
+          "ZGVmaW5pdGlvbhgCIAEoCzIhLmRiY2VkaXRvci5BdHRyaWJ1dGVEZWZpbml0",
+          "aW9uRHRvIjEKHlVwZGF0ZUF0dHJpYnV0ZURlZmluaXRpb25SZXBseRIPCgdz",
+          "dWNjZXNzGAEgASgIIiUKElVwZGF0ZU1lc3NhZ2VSZXBseRIPCgdzdWNjZXNz",
+          "GAEgASgIIkkKEVVwZGF0ZU5vZGVSZXF1ZXN0EhIKCnNlc3Npb25faWQYASAB",
+          "KAkSIAoEbm9kZRgCIAEoCzISLmRiY2VkaXRvci5Ob2RlRHRvIiIKD1VwZGF0",
+          "ZU5vZGVSZXBseRIPCgdzdWNjZXNzGAEgASgIImAKE1NhdmVEYXRhYmFzZVJl",
+          "cXVlc3QSEgoKc2Vzc2lvbl9pZBgBIAEoCRITCgtvdXRwdXRfcGF0aBgCIAEo",
+          "CRIgChhhbGxvd191bnNhZmVfZWRpdGVkX3NhdmUYAyABKAgiOQoRU2F2ZURh",
+          "dGFiYXNlUmVwbHkSDwoHc3VjY2VzcxgBIAEoCBITCgtvdXRwdXRfcGF0aBgC",
+          "IAEoCTKpCAoJRGJjRWRpdG9yElAKDkNyZWF0ZURhdGFiYXNlEiAuZGJjZWRp",
+          "dG9yLkNyZWF0ZURhdGFiYXNlUmVxdWVzdBocLmRiY2VkaXRvci5PcGVuRGF0",
+          "YWJhc2VSZXBseRJMCgxPcGVuRGF0YWJhc2USHi5kYmNlZGl0b3IuT3BlbkRh",
+          "dGFiYXNlUmVxdWVzdBocLmRiY2VkaXRvci5PcGVuRGF0YWJhc2VSZXBseRJY",
+          "ChJHZXREYXRhYmFzZVN1bW1hcnkSIS5kYmNlZGl0b3IuRGF0YWJhc2VTdW1t",
+          "YXJ5UmVxdWVzdBofLmRiY2VkaXRvci5EYXRhYmFzZVN1bW1hcnlSZXBseRJM",
+          "CgxMaXN0TWVzc2FnZXMSHi5kYmNlZGl0b3IuTGlzdE1lc3NhZ2VzUmVxdWVz",
+          "dBocLmRiY2VkaXRvci5MaXN0TWVzc2FnZXNSZXBseRJDCglMaXN0Tm9kZXMS",
+          "Gy5kYmNlZGl0b3IuTGlzdE5vZGVzUmVxdWVzdBoZLmRiY2VkaXRvci5MaXN0",
+          "Tm9kZXNSZXBseRJqChZMaXN0RGF0YWJhc2VBdHRyaWJ1dGVzEiguZGJjZWRp",
+          "dG9yLkxpc3REYXRhYmFzZUF0dHJpYnV0ZXNSZXF1ZXN0GiYuZGJjZWRpdG9y",
+          "Lkxpc3REYXRhYmFzZUF0dHJpYnV0ZXNSZXBseRJwChhMaXN0QXR0cmlidXRl",
+          "RGVmaW5pdGlvbnMSKi5kYmNlZGl0b3IuTGlzdEF0dHJpYnV0ZURlZmluaXRp",
+          "b25zUmVxdWVzdBooLmRiY2VkaXRvci5MaXN0QXR0cmlidXRlRGVmaW5pdGlv",
+          "bnNSZXBseRJVCg9SZXBsYWNlRGF0YWJhc2USIS5kYmNlZGl0b3IuUmVwbGFj",
+          "ZURhdGFiYXNlUmVxdWVzdBofLmRiY2VkaXRvci5SZXBsYWNlRGF0YWJhc2VS",
+          "ZXBseRJzChlVcGRhdGVBdHRyaWJ1dGVEZWZpbml0aW9uEisuZGJjZWRpdG9y",
+          "LlVwZGF0ZUF0dHJpYnV0ZURlZmluaXRpb25SZXF1ZXN0GikuZGJjZWRpdG9y",
+          "LlVwZGF0ZUF0dHJpYnV0ZURlZmluaXRpb25SZXBseRJPCg1VcGRhdGVNZXNz",
+          "YWdlEh8uZGJjZWRpdG9yLlVwZGF0ZU1lc3NhZ2VSZXF1ZXN0Gh0uZGJjZWRp",
+          "dG9yLlVwZGF0ZU1lc3NhZ2VSZXBseRJGCgpVcGRhdGVOb2RlEhwuZGJjZWRp",
+          "dG9yLlVwZGF0ZU5vZGVSZXF1ZXN0GhouZGJjZWRpdG9yLlVwZGF0ZU5vZGVS",
+          "ZXBseRJMCgxTYXZlRGF0YWJhc2USHi5kYmNlZGl0b3IuU2F2ZURhdGFiYXNl",
+          "UmVxdWVzdBocLmRiY2VkaXRvci5TYXZlRGF0YWJhc2VSZXBseUIZqgIWRGJj",
+          "RWRpdG9yLkJhY2tlbmQuR3JwY2IGcHJvdG8z"));
+    descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+        new pbr::FileDescriptor[] { },
+        new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.CreateDatabaseRequest), global::DbcEditor.Backend.Grpc.CreateDatabaseRequest.Parser, new[]{ "IsJ1939" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.OpenDatabaseRequest), global::DbcEditor.Backend.Grpc.OpenDatabaseRequest.Parser, new[]{ "Path" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.OpenDatabaseReply), global::DbcEditor.Backend.Grpc.OpenDatabaseReply.Parser, new[]{ "SessionId", "SourcePath", "IsJ1939", "CanSaveLosslessly", "SaveSafetyMessage", "ParseWarnings" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.DatabaseSummaryRequest), global::DbcEditor.Backend.Grpc.DatabaseSummaryRequest.Parser, new[]{ "SessionId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.DatabaseSummaryReply), global::DbcEditor.Backend.Grpc.DatabaseSummaryReply.Parser, new[]{ "SessionId", "SourcePath", "MessageCount", "IsJ1939", "CanSaveLosslessly", "SaveSafetyMessage" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.DatabaseSnapshotDto), global::DbcEditor.Backend.Grpc.DatabaseSnapshotDto.Parser, new[]{ "IsJ1939", "Messages", "Nodes", "AttributeDefinitions", "Attributes" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListMessagesRequest), global::DbcEditor.Backend.Grpc.ListMessagesRequest.Parser, new[]{ "SessionId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListMessagesReply), global::DbcEditor.Backend.Grpc.ListMessagesReply.Parser, new[]{ "Messages" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListNodesRequest), global::DbcEditor.Backend.Grpc.ListNodesRequest.Parser, new[]{ "SessionId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListNodesReply), global::DbcEditor.Backend.Grpc.ListNodesReply.Parser, new[]{ "Nodes" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListDatabaseAttributesRequest), global::DbcEditor.Backend.Grpc.ListDatabaseAttributesRequest.Parser, new[]{ "SessionId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListDatabaseAttributesReply), global::DbcEditor.Backend.Grpc.ListDatabaseAttributesReply.Parser, new[]{ "Attributes" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListAttributeDefinitionsRequest), global::DbcEditor.Backend.Grpc.ListAttributeDefinitionsRequest.Parser, new[]{ "SessionId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ListAttributeDefinitionsReply), global::DbcEditor.Backend.Grpc.ListAttributeDefinitionsReply.Parser, new[]{ "AttributeDefinitions" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.MessageDto), global::DbcEditor.Backend.Grpc.MessageDto.Parser, new[]{ "Id", "Name", "Dlc", "Signals", "FrameFormat", "Brs", "TxNode", "Comment", "Attributes", "IsJ1939" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.SignalDto), global::DbcEditor.Backend.Grpc.SignalDto.Parser, new[]{ "Name", "StartBit", "Length", "ByteOrder", "ValueType", "Factor", "Offset", "Minimum", "Maximum", "Unit", "Receivers", "Multiplexing", "Comment", "SignalValues", "MuxSelector", "MuxRanges", "Attributes" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.SignalValueDto), global::DbcEditor.Backend.Grpc.SignalValueDto.Parser, new[]{ "Value", "Text" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.SignalMuxRangeDto), global::DbcEditor.Backend.Grpc.SignalMuxRangeDto.Parser, new[]{ "From", "To" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.NodeDto), global::DbcEditor.Backend.Grpc.NodeDto.Parser, new[]{ "OriginalName", "Name", "Comment", "Attributes" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.AttributeDefinitionDto), global::DbcEditor.Backend.Grpc.AttributeDefinitionDto.Parser, new[]{ "OriginalName", "Name", "Owner", "Type", "DefaultValue", "Minimum", "Maximum", "EnumValues" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.AttributeEnumValueDto), global::DbcEditor.Backend.Grpc.AttributeEnumValueDto.Parser, new[]{ "Value", "Name" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.AttributeValueDto), global::DbcEditor.Backend.Grpc.AttributeValueDto.Parser, new[]{ "Name", "Value" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ReplaceDatabaseRequest), global::DbcEditor.Backend.Grpc.ReplaceDatabaseRequest.Parser, new[]{ "SessionId", "Database" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.ReplaceDatabaseReply), global::DbcEditor.Backend.Grpc.ReplaceDatabaseReply.Parser, new[]{ "Success" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateMessageRequest), global::DbcEditor.Backend.Grpc.UpdateMessageRequest.Parser, new[]{ "SessionId", "Message" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateAttributeDefinitionRequest), global::DbcEditor.Backend.Grpc.UpdateAttributeDefinitionRequest.Parser, new[]{ "SessionId", "AttributeDefinition" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateAttributeDefinitionReply), global::DbcEditor.Backend.Grpc.UpdateAttributeDefinitionReply.Parser, new[]{ "Success" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateMessageReply), global::DbcEditor.Backend.Grpc.UpdateMessageReply.Parser, new[]{ "Success" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateNodeRequest), global::DbcEditor.Backend.Grpc.UpdateNodeRequest.Parser, new[]{ "SessionId", "Node" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.UpdateNodeReply), global::DbcEditor.Backend.Grpc.UpdateNodeReply.Parser, new[]{ "Success" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.SaveDatabaseRequest), global::DbcEditor.Backend.Grpc.SaveDatabaseRequest.Parser, new[]{ "SessionId", "OutputPath", "AllowUnsafeEditedSave" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::DbcEditor.Backend.Grpc.SaveDatabaseReply), global::DbcEditor.Backend.Grpc.SaveDatabaseReply.Parser, new[]{ "Success", "OutputPath" }, null, null, null, null)
+        }));
+  }
+  #endregion
+
+}
+#endregion Static variables
+}
+#endregion Designer generated code

@@ -1,0 +1,8 @@
+using DbcEditor.Backend.Models;
+
+namespace DbcEditor.Backend.Services;
+
+public interface IDbcDataSource
+{
+    DbcDataSourceResult Load(string path);
+}
