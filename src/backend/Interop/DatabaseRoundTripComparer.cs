@@ -579,14 +579,14 @@ internal static class DatabaseRoundTripComparer
 
     private static IReadOnlyList<DbcAttributeValue> WithIntentionalBusTypeUpgrade(DbcDatabase expected)
     {
-        var expectedAttributes = expected.Attributes ?? Array.Empty<DbcAttributeValue>();
+        IReadOnlyList<DbcAttributeValue> expectedAttributes = expected.Attributes ?? new List<DbcAttributeValue>();
         if (expectedAttributes.Any(attribute =>
             StringEquals(attribute?.Name, "BusType")))
         {
             return expectedAttributes;
         }
 
-        var messages = expected.Messages ?? Array.Empty<DbcMessage>();
+        var messages = expected.Messages ?? new List<DbcMessage>();
         var hasCanFdMessage = messages.Any(message =>
             message != null &&
             message.FrameFormat != null &&
