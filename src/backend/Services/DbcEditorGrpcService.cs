@@ -160,6 +160,9 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
             throw new RpcException(new Status(StatusCode.InvalidArgument, "Attribute definition name is required."));
         }
 
+        // Validate owner, type and numbers before the session's database is touched.
+        _ = MapAttributeDefinition(requested);
+
         var existing = db.AttributeDefinitions.FirstOrDefault(definition => definition.Name.Equals(originalName, StringComparison.OrdinalIgnoreCase))
             ?? db.AttributeDefinitions.FirstOrDefault(definition => definition.Name.Equals(nextName, StringComparison.OrdinalIgnoreCase));
 
@@ -195,6 +198,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
         switch (existing.Type)
         {
             case "Integer":
+            case "Hex":
                 existing.IntegerDefault = ParseOptionalInt(requested.DefaultValue, "default value", required: true);
                 existing.IntegerMinimum = ParseOptionalInt(requested.Minimum, "minimum", required: true);
                 existing.IntegerMaximum = ParseOptionalInt(requested.Maximum, "maximum", required: true);
@@ -695,6 +699,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
         switch (dbcDefinition.Type)
         {
             case "Integer":
+            case "Hex":
                 dbcDefinition.IntegerDefault = ParseOptionalInt(dto.DefaultValue, "default value", required: true);
                 dbcDefinition.IntegerMinimum = ParseOptionalInt(dto.Minimum, "minimum", required: true);
                 dbcDefinition.IntegerMaximum = ParseOptionalInt(dto.Maximum, "maximum", required: true);
@@ -825,7 +830,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
     {
         return (definition.Type ?? string.Empty).Trim() switch
         {
-            "Integer" => definition.IntegerDefault?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
+            "Integer" or "Hex" => definition.IntegerDefault?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             "Float" => definition.FloatDefault?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             "Enumeration" => definition.EnumDefault?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             "String" => definition.StringDefault ?? string.Empty,
@@ -837,7 +842,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
     {
         return (definition.Type ?? string.Empty).Trim() switch
         {
-            "Integer" => definition.IntegerMinimum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
+            "Integer" or "Hex" => definition.IntegerMinimum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             "Float" => definition.FloatMinimum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             _ => string.Empty,
         };
@@ -847,7 +852,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
     {
         return (definition.Type ?? string.Empty).Trim() switch
         {
-            "Integer" => definition.IntegerMaximum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
+            "Integer" or "Hex" => definition.IntegerMaximum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             "Float" => definition.FloatMaximum?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
             _ => string.Empty,
         };
