@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Unicode;
 
 namespace DbcEditor.Backend.Interop;
 
@@ -16,7 +17,6 @@ internal sealed class DbcSourceEncoding
 internal static class DbcFileEncoding
 {
     private const int LegacyCodePage = 1252;
-    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
     static DbcFileEncoding()
     {
@@ -25,20 +25,17 @@ internal static class DbcFileEncoding
 
     public static DbcSourceEncoding Detect(string path)
     {
-        try
+        if (Utf8.IsValid(File.ReadAllBytes(path)))
         {
-            StrictUtf8.GetString(File.ReadAllBytes(path));
             return new DbcSourceEncoding();
         }
-        catch (DecoderFallbackException)
+
+        return new DbcSourceEncoding
         {
-            return new DbcSourceEncoding
-            {
-                CodePage = LegacyCodePage,
-                Name = Encoding.GetEncoding(LegacyCodePage).WebName,
-                RequiresTranscode = true
-            };
-        }
+            CodePage = LegacyCodePage,
+            Name = Encoding.GetEncoding(LegacyCodePage).WebName,
+            RequiresTranscode = true
+        };
     }
 
     public static bool TryWriteUtf8Copy(string path, int codePage, string utf8Path, out string error)
@@ -46,7 +43,7 @@ internal static class DbcFileEncoding
         error = string.Empty;
         try
         {
-            File.WriteAllText(utf8Path, File.ReadAllText(path, Encoding.GetEncoding(codePage)), StrictUtf8);
+            File.WriteAllText(utf8Path, File.ReadAllText(path, Encoding.GetEncoding(codePage)));
             return true;
         }
         catch (Exception ex)
@@ -69,7 +66,7 @@ internal static class DbcFileEncoding
         catch (EncoderFallbackException ex)
         {
             var character = ex.CharUnknownHigh != '\0'
-                ? char.ConvertFromUtf32(char.ConvertToUtf32(ex.CharUnknownHigh, ex.CharUnknownLow))
+                ? new string([ex.CharUnknownHigh, ex.CharUnknownLow])
                 : ex.CharUnknown.ToString();
             lossWarning = $"The character '{character}' (U+{char.ConvertToUtf32(character, 0):X4}) cannot be represented in {encoding.WebName}.";
             return false;
