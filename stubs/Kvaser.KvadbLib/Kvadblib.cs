@@ -413,9 +413,9 @@ public static class Kvadblib
 
     public static Status SetMsgFlags(MessageHnd mh, MESSAGE flags) => Set(mh, m => m.Flags = flags);
 
-    /// <summary>0x4 extended frame, 0x10000 CAN FD (VFrameFormat 14 or 15), 0x20000 BRS (CANFD_BRS 1); attribute or default.</summary>
+    /// <summary>0x4 extended frame, 0x10000 CAN FD (VFrameFormat 14 or 15), 0x20000 BRS (a CAN FD frame with CANFD_BRS 1); attribute or default.</summary>
     public static Status GetCanMsgFlags(MessageHnd mh, out int flags) => Get(mh, out flags, m =>
-        (m.Extended ? 0x0004 : 0) | (m.Effective("VFrameFormat") is 14 or 15 ? 0x10000 : 0) | (m.Effective("CANFD_BRS") == 1 ? 0x20000 : 0), 0);
+        (m.Extended ? 0x0004 : 0) | (m.Effective("VFrameFormat") is 14 or 15 ? 0x10000 | (m.Effective("CANFD_BRS") == 1 ? 0x20000 : 0) : 0), 0);
 
     public static Status GetMsgComment(MessageHnd mh, out string comment) => Get(mh, out comment, m => m.Comment, string.Empty);
     public static Status SetMsgComment(MessageHnd mh, string comment) => Set(mh, m => m.Comment = comment ?? string.Empty);

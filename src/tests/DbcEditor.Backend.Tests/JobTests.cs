@@ -79,11 +79,12 @@ public sealed class JobTests
     public async Task ListMessages_ListsMessagesAndSignalsInFileOrder()
     {
         using var dbc = new TestDbc();
-        var session = await dbc.OpenAsync("rich.dbc", Rich);
+        var session = await dbc.OpenAsync("rich.dbc", Rich.Replace("""BA_DEF_DEF_ "CANFD_BRS" "0";""", """BA_DEF_DEF_ "CANFD_BRS" "1";"""));
 
         var messages = (await Service.ListMessages(new ListMessagesRequest { SessionId = session }, null!)).Messages;
 
         Assert.Equal(["Engine", "Ext", "Eec1", "Fd", "Mux", "OddLen"], messages.Select(m => m.Name));
+        Assert.Equal([false, false, false, true, false, false], messages.Select(m => m.Brs));
         var engine = messages[0];
         Assert.Equal((100u, 8u, "StandardCAN", "Engine data"), (engine.Id, engine.Dlc, engine.FrameFormat, engine.Comment));
         Assert.Equal(["Speed", "Pressure", "Temp", "Ratio"], engine.Signals.Select(s => s.Name));
