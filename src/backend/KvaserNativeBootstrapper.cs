@@ -33,15 +33,11 @@ public static class KvaserNativeBootstrapper
             var is64Bit = Environment.Is64BitProcess;
             var envDir = Environment.GetEnvironmentVariable("KVADB_NATIVE_DIR");
 
-            var localDir64 = @"C:\dev\canlib_dblib_ext_mux\src\dll\kvadblib\windows\out.w64ndb";
-            var localDir32 = @"C:\dev\canlib_dblib_ext_mux\src\dll\kvadblib\windows\out.ndb";
-
             candidates = is64Bit
                 ? new List<string>
                 {
                     AppContext.BaseDirectory,
                     envDir ?? string.Empty,
-                    localDir64,
                     Path.Combine(programFilesX86, "Kvaser", "Canlib", "bin_x64"),
                     Path.Combine(programFiles, "CANKing", "service"),
                     Path.Combine(programFilesX86, "Kvaser", "CanKing"),
@@ -53,7 +49,6 @@ public static class KvaserNativeBootstrapper
                 {
                     AppContext.BaseDirectory,
                     envDir ?? string.Empty,
-                    localDir32,
                     Path.Combine(programFilesX86, "Kvaser", "Canlib", "Bin"),
                     Path.Combine(programFilesX86, "Kvaser", "CanKing"),
                     Path.Combine(programFilesX86, "Kvaser", "KvaConfigV2"),

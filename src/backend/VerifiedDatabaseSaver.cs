@@ -23,7 +23,6 @@ internal static class VerifiedDatabaseSaver
             return false;
         }
 
-        Directory.CreateDirectory(targetDirectory);
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
         {
             error = "Original source file is unavailable for an exact unchanged save.";
@@ -41,6 +40,7 @@ internal static class VerifiedDatabaseSaver
             $".{Path.GetFileName(targetPath)}.{Guid.NewGuid():N}.tmp");
         try
         {
+            Directory.CreateDirectory(targetDirectory);
             File.Copy(resolvedSourcePath, tempPath, overwrite: true);
             if (File.Exists(targetPath))
             {
@@ -70,6 +70,12 @@ internal static class VerifiedDatabaseSaver
         out string error)
     {
         error = string.Empty;
+        if (string.IsNullOrWhiteSpace(outputPath))
+        {
+            error = "Output path is required.";
+            return false;
+        }
+
         var targetPath = Path.GetFullPath(outputPath);
         var targetDirectory = Path.GetDirectoryName(targetPath);
         if (string.IsNullOrWhiteSpace(targetDirectory))
@@ -78,12 +84,12 @@ internal static class VerifiedDatabaseSaver
             return false;
         }
 
-        Directory.CreateDirectory(targetDirectory);
         var tempPath = Path.Combine(
             targetDirectory,
             $".{Path.GetFileName(targetPath)}.{Guid.NewGuid():N}.tmp");
         try
         {
+            Directory.CreateDirectory(targetDirectory);
             if (!KvaDbLibSdkWriter.TrySave(tempPath, db, out var saveError))
             {
                 error = saveError;

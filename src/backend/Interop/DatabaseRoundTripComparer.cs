@@ -743,10 +743,10 @@ internal static class DatabaseRoundTripComparer
         }
 
         if (double.TryParse(left, NumberStyles.Float | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                  NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands,
+                                  NumberStyles.AllowLeadingSign,
             CultureInfo.InvariantCulture, out var leftDouble) &&
             double.TryParse(right, NumberStyles.Float | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                   NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands,
+                                   NumberStyles.AllowLeadingSign,
                 CultureInfo.InvariantCulture, out var rightDouble))
         {
             return NumericEquals(leftDouble, rightDouble);

@@ -413,7 +413,7 @@ internal static class KvaDbLibSdkWriter
                 break;
 
             case "Float":
-                if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var floatValue))
+                if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var floatValue))
                 {
                     throw new InvalidOperationException("Attribute '" + definition.Name + "' must be numeric.");
                 }
