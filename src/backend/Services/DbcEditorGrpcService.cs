@@ -378,7 +378,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
         {
             // Non-J1939 CAN FD supports discrete payload lengths up to 64 bytes.
             uint[] validCanfdDlcs = [0, 1, 2, 3, 4, 5, 6, 7, 8, 12, 16, 20, 24, 32, 48, 64];
-            return validCanfdDlcs.Contains(dlc) ? dlc : validCanfdDlcs.FirstOrDefault(valid => valid >= dlc, 64u);
+            return validCanfdDlcs.FirstOrDefault(valid => valid >= dlc, 64u);
         }
 
         // Standard/Extended CAN payload length is 0-8 bytes.
