@@ -22,7 +22,7 @@ public static class KvaserNativeBootstrapper
             pathEnv.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries),
             comparer);
 
-        var files = new List<string>();
+        var libraryDirectories = new List<string>();
         var candidates = new List<string>();
         string[] libraryNames;
 
@@ -102,13 +102,13 @@ public static class KvaserNativeBootstrapper
                 continue;
             }
 
-            files.Add(candidate);
+            libraryDirectories.Add(candidate);
             existing.Add(candidate);
         }
 
-        if (files.Count > 0)
+        if (libraryDirectories.Count > 0)
         {
-            pathEnv = string.Join(Path.PathSeparator.ToString(), files) + Path.PathSeparator + pathEnv;
+            pathEnv = string.Join(Path.PathSeparator.ToString(), libraryDirectories) + Path.PathSeparator + pathEnv;
         }
 
         Environment.SetEnvironmentVariable("PATH", pathEnv);

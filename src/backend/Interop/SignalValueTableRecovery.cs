@@ -100,7 +100,7 @@ internal static class SignalValueTableRecovery
 
         var signalName = token.Text;
         var entries = new List<DbcSignalValue>();
-        var firstUndroppableIndex = -1;
+        var firstDroppedIndex = -1;
         var terminated = false;
         var wellFormed = true;
         while (true)
@@ -134,13 +134,13 @@ internal static class SignalValueTableRecovery
             }
 
             entries.Add(new DbcSignalValue { Value = modelValue, Text = token.Text });
-            if (rejectedByNativeParser && firstUndroppableIndex < 0)
+            if (rejectedByNativeParser && firstDroppedIndex < 0)
             {
-                firstUndroppableIndex = entries.Count - 1;
+                firstDroppedIndex = entries.Count - 1;
             }
         }
 
-        if (firstUndroppableIndex < 0)
+        if (firstDroppedIndex < 0)
         {
             // The native parser drops no entry here; the loaded document already agrees.
             return token;
@@ -167,7 +167,7 @@ internal static class SignalValueTableRecovery
             return token;
         }
 
-        if (!IsExactPrefix(signal.SignalValues, entries, firstUndroppableIndex))
+        if (!IsExactPrefix(signal.SignalValues, entries, firstDroppedIndex))
         {
             result.Failures.Add(
                 $"The value table for {foundIn} contains entries the kvaDbLib DBC parser cannot read " +
@@ -179,8 +179,8 @@ internal static class SignalValueTableRecovery
         signal.SignalValues.Clear();
         signal.SignalValues.AddRange(entries);
         result.Notes.Add(
-            $"Restored {(entries.Count - firstUndroppableIndex).ToString(CultureInfo.InvariantCulture)} " +
-            $"value table entr{(entries.Count - firstUndroppableIndex == 1 ? "y" : "ies")} for {foundIn} " +
+            $"Restored {(entries.Count - firstDroppedIndex).ToString(CultureInfo.InvariantCulture)} " +
+            $"value table entr{(entries.Count - firstDroppedIndex == 1 ? "y" : "ies")} for {foundIn} " +
             "that the kvaDbLib DBC parser drops (negative values in VAL_ statements). " +
             "The file itself is intact.");
         result.RecoveredSpans.Add(new LineSpan

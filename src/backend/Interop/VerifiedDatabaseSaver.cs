@@ -1,5 +1,4 @@
 using DbcEditor.Backend.Models;
-using DbcEditor.Backend.Interop;
 using DbcEditor.Backend.Services;
 
 namespace DbcEditor.Backend.Interop;
