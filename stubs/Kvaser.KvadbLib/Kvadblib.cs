@@ -1,8 +1,7 @@
 // Stand-in for Kvaser's kvaDbLib .NET wrapper (Kvaser.KvadbLib.Kvadblib), written from its callers in
 // src/backend/Interop (KvaDbLibSdkReader, KvaDbLibSdkWriter, KvaDbLibMuxState), not from Kvaser's library.
 // The database lives in memory; the handle classes are the model objects themselves. DbcText.cs reads and
-// writes the DBC text. Enum values are this stand-in's own; each carries the names the reader and the writer
-// use for it.
+// writes the DBC text. Enum values are this stand-in's own.
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
@@ -12,49 +11,30 @@ public static class Kvadblib
 {
     public enum Status
     {
-        OK = 0, kvStatusOK = OK,
+        OK = 0,
         Err_Param = -1,
         Err_NoMsg = -2,
         Err_NoSignal = -3,
         Err_NoNode = -4,
-        Err_NoAttrib = -5, kvStatusErrAttrIsNotDefined = Err_NoAttrib,
+        Err_NoAttrib = -5,
         Err_DbFileOpen = -6,
         Err_DbFileParse = -7,
     }
 
     [Flags]
-    public enum DATABASE { kvDatabaseCAN = 0, IS_J1939 = 1, kvDatabaseJ1939 = IS_J1939 }
+    public enum DATABASE { kvDatabaseCAN = 0, IS_J1939 = 1 }
 
     [Flags]
-    public enum MESSAGE { kvMessageNone = 0, kvMessageExtended = 1, IS_J1939 = 2, kvMessageJ1939 = IS_J1939 }
+    public enum MESSAGE { kvMessageNone = 0, kvMessageExtended = 1, IS_J1939 = 2 }
 
     /// <summary>Value 2 is HEX; it has no name here, callers cast <c>(AttributeType)2</c>.</summary>
-    public enum AttributeType
-    {
-        INT = 1, kvAttributetypeInteger = INT,
-        FLOAT = 3, kvAttributetypeFloat = FLOAT,
-        ENUM = 4, kvAttributetypeEnum = ENUM,
-        STRING = 5, kvAttributetypeString = STRING,
-    }
+    public enum AttributeType { INT = 1, FLOAT = 3, ENUM = 4, STRING = 5 }
 
-    public enum AttributeOwner
-    {
-        DB = 1, kvAttributeownerDatabase = DB,
-        MESSAGE = 2, kvAttributeownerMessage = MESSAGE,
-        NODE = 3, kvAttributeownerNode = NODE,
-        SIGNAL = 4, kvAttributeownerSignal = SIGNAL,
-        ENVVAR = 5, kvAttributeownerEnvironment = ENVVAR,
-    }
+    public enum AttributeOwner { DB = 1, MESSAGE = 2, NODE = 3, SIGNAL = 4, ENVVAR = 5 }
 
-    public enum SignalEncoding { INTEL = 0, kvSignalIntel = INTEL, MOTOROLA = 1, kvSignalMotorola = MOTOROLA }
+    public enum SignalEncoding { INTEL = 0, MOTOROLA = 1 }
 
-    public enum SignalType
-    {
-        SIGNED = 1, kvSignalSigned = SIGNED,
-        UNSIGNED = 2, kvSignalUnsigned = UNSIGNED,
-        FLOATSINGLEPREC = 3, kvSignalFloat = FLOATSINGLEPREC,
-        FLOATDOUBLEPREC = 4, kvSignalDouble = FLOATDOUBLEPREC,
-    }
+    public enum SignalType { SIGNED = 1, UNSIGNED = 2, FLOATSINGLEPREC = 3, FLOATDOUBLEPREC = 4 }
 
     internal const AttributeType Hex = (AttributeType)2;
 

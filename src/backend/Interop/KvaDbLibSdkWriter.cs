@@ -16,7 +16,7 @@ internal static class KvaDbLibSdkWriter
         try
         {
             var openStatus = Kvadblib.Open(out dbHandle);
-            if (openStatus != Kvadblib.Status.kvStatusOK)
+            if (openStatus != Kvadblib.Status.OK)
             {
                 error = "kvaDb Open failed: " + openStatus;
                 return false;
@@ -46,7 +46,7 @@ internal static class KvaDbLibSdkWriter
         try
         {
             Check(Kvadblib.Create(dbHandle, "dbedit7", null), "Create");
-            Check(Kvadblib.SetFlags(dbHandle, db.IsJ1939 ? Kvadblib.DATABASE.kvDatabaseJ1939 : Kvadblib.DATABASE.kvDatabaseCAN), "SetFlags");
+            Check(Kvadblib.SetFlags(dbHandle, db.IsJ1939 ? Kvadblib.DATABASE.IS_J1939 : Kvadblib.DATABASE.kvDatabaseCAN), "SetFlags");
 
             var nodeByName = new Dictionary<string, Kvadblib.NodeHnd>(StringComparer.OrdinalIgnoreCase);
             var databaseAttributeDefinitionsByName = BuildAttributeDefinitionsByName(db.AttributeDefinitions);
@@ -216,10 +216,10 @@ internal static class KvaDbLibSdkWriter
     private static void CreateAttributeDefinition(Kvadblib.Hnd dbHandle, DbcAttributeDefinition definition)
     {
         var lookupStatus = Kvadblib.GetAttributeDefinitionByName(dbHandle, definition.Name, out _);
-        if (lookupStatus == Kvadblib.Status.kvStatusOK)
+        if (lookupStatus == Kvadblib.Status.OK)
             return;
 
-        if (lookupStatus != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (lookupStatus != Kvadblib.Status.Err_NoAttrib)
         {
             throw new InvalidOperationException("GetAttributeDefinitionByName(" + definition.Name + ") failed: " + lookupStatus);
         }
@@ -233,7 +233,7 @@ internal static class KvaDbLibSdkWriter
 
         switch (attributeType)
         {
-            case Kvadblib.AttributeType.kvAttributetypeInteger:
+            case Kvadblib.AttributeType.INT:
             case var _ when attributeType.Equals(HexAttributeType):
                 Check(
                     Kvadblib.SetAttributeDefinitionInt(
@@ -244,7 +244,7 @@ internal static class KvaDbLibSdkWriter
                     "SetAttributeDefinitionInt(" + definition.Name + ")");
                 break;
 
-            case Kvadblib.AttributeType.kvAttributetypeFloat:
+            case Kvadblib.AttributeType.FLOAT:
                 Check(
                     Kvadblib.SetAttributeDefinitionFloat(
                         defHandle,
@@ -254,7 +254,7 @@ internal static class KvaDbLibSdkWriter
                     "SetAttributeDefinitionFloat(" + definition.Name + ")");
                 break;
 
-            case Kvadblib.AttributeType.kvAttributetypeEnum:
+            case Kvadblib.AttributeType.ENUM:
                 foreach (var enumValue in definition.EnumValues)
                 {
                     Check(
@@ -265,7 +265,7 @@ internal static class KvaDbLibSdkWriter
                 Check(Kvadblib.SetAttributeDefinitionEnumDefault(defHandle, definition.EnumDefault ?? 0), "SetAttributeDefinitionEnumDefault(" + definition.Name + ")");
                 break;
 
-            case Kvadblib.AttributeType.kvAttributetypeString:
+            case Kvadblib.AttributeType.STRING:
                 Check(Kvadblib.SetAttributeDefinitionString(defHandle, definition.StringDefault ?? string.Empty), "SetAttributeDefinitionString(" + definition.Name + ")");
                 break;
         }
@@ -288,7 +288,7 @@ internal static class KvaDbLibSdkWriter
             Check(Kvadblib.GetAttributeDefinitionByName(dbHandle, definition.Name, out var defHandle), "GetAttributeDefinitionByName(" + definition.Name + ")");
 
             var addStatus = Kvadblib.AddMsgAttribute(msgHandle, defHandle, out var handle);
-            if (addStatus != Kvadblib.Status.kvStatusOK)
+            if (addStatus != Kvadblib.Status.OK)
             {
                 Check(Kvadblib.GetMsgAttributeByName(msgHandle, definition.Name, out handle), "GetMsgAttributeByName(" + definition.Name + ")");
             }
@@ -313,7 +313,7 @@ internal static class KvaDbLibSdkWriter
             Check(Kvadblib.GetAttributeDefinitionByName(dbHandle, definition.Name, out var defHandle), "GetAttributeDefinitionByName(" + definition.Name + ")");
 
             var addStatus = Kvadblib.AddAttribute(dbHandle, defHandle, out var handle);
-            if (addStatus != Kvadblib.Status.kvStatusOK)
+            if (addStatus != Kvadblib.Status.OK)
             {
                 Check(Kvadblib.GetAttributeByName(dbHandle, definition.Name, out handle), "GetAttributeByName(" + definition.Name + ")");
             }
@@ -337,7 +337,7 @@ internal static class KvaDbLibSdkWriter
 
             Kvadblib.AttributeHnd handle = default;
             var addStatus = Kvadblib.AddNodeAttribute(nodeHandle, defHandle, ref handle);
-            if (addStatus != Kvadblib.Status.kvStatusOK)
+            if (addStatus != Kvadblib.Status.OK)
             {
                 Check(Kvadblib.GetNodeAttributeByName(nodeHandle, definition.Name, ref handle), "GetNodeAttributeByName(" + definition.Name + ")");
             }
@@ -361,7 +361,7 @@ internal static class KvaDbLibSdkWriter
 
             Kvadblib.AttributeHnd handle = default;
             var addStatus = Kvadblib.AddSignalAttribute(signalHandle, defHandle, ref handle);
-            if (addStatus != Kvadblib.Status.kvStatusOK)
+            if (addStatus != Kvadblib.Status.OK)
             {
                 Check(Kvadblib.GetSignalAttributeByName(signalHandle, definition.Name, out handle), "GetSignalAttributeByName(" + definition.Name + ")");
             }
@@ -506,7 +506,7 @@ internal static class KvaDbLibSdkWriter
     private static Kvadblib.AttributeDefHnd EnsureVFrameFormatDefinition(Kvadblib.Hnd dbHandle)
     {
         var status = Kvadblib.GetAttributeDefinitionByName(dbHandle, "VFrameFormat", out var defHandle);
-        if (status == Kvadblib.Status.kvStatusOK)
+        if (status == Kvadblib.Status.OK)
         {
             EnsureAttributeDefinitionEnum(defHandle, "StandardCAN", 0);
             EnsureAttributeDefinitionEnum(defHandle, "ExtendedCAN", 1);
@@ -516,15 +516,15 @@ internal static class KvaDbLibSdkWriter
             return defHandle;
         }
 
-        if (status != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (status != Kvadblib.Status.Err_NoAttrib)
         {
             throw new InvalidOperationException("GetAttributeDefinitionByName(VFrameFormat) failed: " + status);
         }
 
         Check(Kvadblib.AddAttributeDefinition(dbHandle, out defHandle), "AddAttributeDefinition(VFrameFormat)");
         Check(Kvadblib.SetAttributeDefinitionName(defHandle, "VFrameFormat"), "SetAttributeDefinitionName(VFrameFormat)");
-        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.kvAttributetypeEnum), "SetAttributeDefinitionType(VFrameFormat)");
-        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.kvAttributeownerMessage), "SetAttributeDefinitionOwner(VFrameFormat)");
+        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.ENUM), "SetAttributeDefinitionType(VFrameFormat)");
+        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.MESSAGE), "SetAttributeDefinitionOwner(VFrameFormat)");
         Check(Kvadblib.AddAttributeDefinitionEnum(defHandle, "StandardCAN", 0), "AddAttributeDefinitionEnum(VFrameFormat,0)");
         Check(Kvadblib.AddAttributeDefinitionEnum(defHandle, "ExtendedCAN", 1), "AddAttributeDefinitionEnum(VFrameFormat,1)");
         Check(Kvadblib.AddAttributeDefinitionEnum(defHandle, "J1939PG", 3), "AddAttributeDefinitionEnum(VFrameFormat,3)");
@@ -538,7 +538,7 @@ internal static class KvaDbLibSdkWriter
     {
         var findStatus = Kvadblib.GetAttributeDefinitionEnumFirst(definitionHandle, out var existingEnumValue, out var existingEnumName);
 
-        while (findStatus == Kvadblib.Status.kvStatusOK)
+        while (findStatus == Kvadblib.Status.OK)
         {
             if (existingEnumValue == enumValue || string.Equals(existingEnumName ?? string.Empty, enumName, StringComparison.OrdinalIgnoreCase))
                 break;
@@ -546,10 +546,10 @@ internal static class KvaDbLibSdkWriter
             findStatus = Kvadblib.GetAttributeDefinitionEnumNext(definitionHandle, ref existingEnumValue, ref existingEnumName);
         }
 
-        if (findStatus == Kvadblib.Status.kvStatusOK)
+        if (findStatus == Kvadblib.Status.OK)
             return;
 
-        if (findStatus != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (findStatus != Kvadblib.Status.Err_NoAttrib)
         {
             Check(findStatus, "GetAttributeDefinitionEnumNext(" + enumName + ")");
         }
@@ -562,18 +562,18 @@ internal static class KvaDbLibSdkWriter
     private static Kvadblib.AttributeDefHnd EnsureCanFdBrsDefinition(Kvadblib.Hnd dbHandle)
     {
         var status = Kvadblib.GetAttributeDefinitionByName(dbHandle, "CANFD_BRS", out var defHandle);
-        if (status == Kvadblib.Status.kvStatusOK)
+        if (status == Kvadblib.Status.OK)
             return defHandle;
 
-        if (status != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (status != Kvadblib.Status.Err_NoAttrib)
         {
             throw new InvalidOperationException("GetAttributeDefinitionByName(CANFD_BRS) failed: " + status);
         }
 
         Check(Kvadblib.AddAttributeDefinition(dbHandle, out defHandle), "AddAttributeDefinition(CANFD_BRS)");
         Check(Kvadblib.SetAttributeDefinitionName(defHandle, "CANFD_BRS"), "SetAttributeDefinitionName(CANFD_BRS)");
-        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.kvAttributetypeEnum), "SetAttributeDefinitionType(CANFD_BRS)");
-        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.kvAttributeownerMessage), "SetAttributeDefinitionOwner(CANFD_BRS)");
+        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.ENUM), "SetAttributeDefinitionType(CANFD_BRS)");
+        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.MESSAGE), "SetAttributeDefinitionOwner(CANFD_BRS)");
         Check(Kvadblib.AddAttributeDefinitionEnum(defHandle, "0", 0), "AddAttributeDefinitionEnum(CANFD_BRS,0)");
         Check(Kvadblib.AddAttributeDefinitionEnum(defHandle, "1", 1), "AddAttributeDefinitionEnum(CANFD_BRS,1)");
         Check(Kvadblib.SetAttributeDefinitionEnumDefault(defHandle, 0), "SetAttributeDefinitionEnumDefault(CANFD_BRS)");
@@ -583,18 +583,18 @@ internal static class KvaDbLibSdkWriter
     private static Kvadblib.AttributeDefHnd EnsureBusTypeDefinition(Kvadblib.Hnd dbHandle)
     {
         var status = Kvadblib.GetAttributeDefinitionByName(dbHandle, "BusType", out var defHandle);
-        if (status == Kvadblib.Status.kvStatusOK)
+        if (status == Kvadblib.Status.OK)
             return defHandle;
 
-        if (status != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (status != Kvadblib.Status.Err_NoAttrib)
         {
             throw new InvalidOperationException("GetAttributeDefinitionByName(BusType) failed: " + status);
         }
 
         Check(Kvadblib.AddAttributeDefinition(dbHandle, out defHandle), "AddAttributeDefinition(BusType)");
         Check(Kvadblib.SetAttributeDefinitionName(defHandle, "BusType"), "SetAttributeDefinitionName(BusType)");
-        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.kvAttributetypeString), "SetAttributeDefinitionType(BusType)");
-        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.kvAttributeownerDatabase), "SetAttributeDefinitionOwner(BusType)");
+        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.STRING), "SetAttributeDefinitionType(BusType)");
+        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.DB), "SetAttributeDefinitionOwner(BusType)");
         Check(Kvadblib.SetAttributeDefinitionString(defHandle, string.Empty), "SetAttributeDefinitionString(BusType)");
         return defHandle;
     }
@@ -602,20 +602,20 @@ internal static class KvaDbLibSdkWriter
     private static Kvadblib.AttributeDefHnd EnsureProtocolTypeDefinition(Kvadblib.Hnd dbHandle)
     {
         var status = Kvadblib.GetAttributeDefinitionByName(dbHandle, "ProtocolType", out var defHandle);
-        if (status == Kvadblib.Status.kvStatusOK)
+        if (status == Kvadblib.Status.OK)
         {
             return defHandle;
         }
 
-        if (status != Kvadblib.Status.kvStatusErrAttrIsNotDefined)
+        if (status != Kvadblib.Status.Err_NoAttrib)
         {
             throw new InvalidOperationException("GetAttributeDefinitionByName(ProtocolType) failed: " + status);
         }
 
         Check(Kvadblib.AddAttributeDefinition(dbHandle, out defHandle), "AddAttributeDefinition(ProtocolType)");
         Check(Kvadblib.SetAttributeDefinitionName(defHandle, "ProtocolType"), "SetAttributeDefinitionName(ProtocolType)");
-        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.kvAttributetypeString), "SetAttributeDefinitionType(ProtocolType)");
-        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.kvAttributeownerDatabase), "SetAttributeDefinitionOwner(ProtocolType)");
+        Check(Kvadblib.SetAttributeDefinitionType(defHandle, Kvadblib.AttributeType.STRING), "SetAttributeDefinitionType(ProtocolType)");
+        Check(Kvadblib.SetAttributeDefinitionOwner(defHandle, Kvadblib.AttributeOwner.DB), "SetAttributeDefinitionOwner(ProtocolType)");
         Check(Kvadblib.SetAttributeDefinitionString(defHandle, "J1939"), "SetAttributeDefinitionString(ProtocolType)");
         return defHandle;
     }
@@ -628,7 +628,7 @@ internal static class KvaDbLibSdkWriter
         if (vFrameFormatDef != null)
         {
             var createStatus = Kvadblib.AddMsgAttribute(msgHandle, vFrameFormatDef, out var msgAttrDef);
-            if (createStatus == Kvadblib.Status.kvStatusOK)
+            if (createStatus == Kvadblib.Status.OK)
             {
                 Check(Kvadblib.SetAttributeValueEnumeration(msgAttrDef, value), "SetAttributeValueEnumeration(VFrameFormat)");
                 return;
@@ -636,7 +636,7 @@ internal static class KvaDbLibSdkWriter
         }
 
         var getStatus = Kvadblib.GetMsgAttributeByName(msgHandle, "VFrameFormat", out var existingMsgAttrDef);
-        if (getStatus == Kvadblib.Status.kvStatusOK)
+        if (getStatus == Kvadblib.Status.OK)
         {
             Check(Kvadblib.SetAttributeValueEnumeration(existingMsgAttrDef, value), "SetAttributeValueEnumeration(VFrameFormat)");
             return;
@@ -657,7 +657,7 @@ internal static class KvaDbLibSdkWriter
         if (canFdBrsDef != null)
         {
             var createStatus = Kvadblib.AddMsgAttribute(msgHandle, canFdBrsDef, out var msgAttrDef);
-            if (createStatus == Kvadblib.Status.kvStatusOK)
+            if (createStatus == Kvadblib.Status.OK)
             {
                 Check(Kvadblib.SetAttributeValueEnumeration(msgAttrDef, enumValue), "SetAttributeValueEnumeration(CANFD_BRS)");
                 return;
@@ -665,7 +665,7 @@ internal static class KvaDbLibSdkWriter
         }
 
         var getStatus = Kvadblib.GetMsgAttributeByName(msgHandle, "CANFD_BRS", out var existingMsgAttrDef);
-        if (getStatus == Kvadblib.Status.kvStatusOK)
+        if (getStatus == Kvadblib.Status.OK)
         {
             Check(Kvadblib.SetAttributeValueEnumeration(existingMsgAttrDef, enumValue), "SetAttributeValueEnumeration(CANFD_BRS)");
         }
@@ -701,7 +701,7 @@ internal static class KvaDbLibSdkWriter
         if (busTypeDef != null)
         {
             var createStatus = Kvadblib.AddAttribute(dbHandle, busTypeDef, out var attr);
-            if (createStatus == Kvadblib.Status.kvStatusOK)
+            if (createStatus == Kvadblib.Status.OK)
             {
                 Check(Kvadblib.SetAttributeValueString(attr, value), "SetAttributeValueString(BusType)");
                 return;
@@ -709,7 +709,7 @@ internal static class KvaDbLibSdkWriter
         }
 
         var getStatus = Kvadblib.GetAttributeByName(dbHandle, "BusType", out var existingAttr);
-        if (getStatus == Kvadblib.Status.kvStatusOK)
+        if (getStatus == Kvadblib.Status.OK)
         {
             Check(Kvadblib.SetAttributeValueString(existingAttr, value), "SetAttributeValueString(BusType)");
         }
@@ -728,12 +728,12 @@ internal static class KvaDbLibSdkWriter
         }
 
         var addStatus = Kvadblib.AddAttribute(dbHandle, protocolTypeDef, out var protocolTypeAttr);
-        if (addStatus != Kvadblib.Status.kvStatusOK)
+        if (addStatus != Kvadblib.Status.OK)
         {
             addStatus = Kvadblib.GetAttributeByName(dbHandle, "ProtocolType", out protocolTypeAttr);
         }
 
-        if (addStatus == Kvadblib.Status.kvStatusOK)
+        if (addStatus == Kvadblib.Status.OK)
         {
             Check(Kvadblib.SetAttributeValueString(protocolTypeAttr, "J1939"), "SetAttributeValueString(ProtocolType)");
             return;
@@ -745,19 +745,19 @@ internal static class KvaDbLibSdkWriter
     private static Kvadblib.SignalEncoding ToSignalEncoding(string byteOrder)
     {
         return byteOrder != null && byteOrder.Equals("Motorola", StringComparison.OrdinalIgnoreCase)
-            ? Kvadblib.SignalEncoding.kvSignalMotorola
-            : Kvadblib.SignalEncoding.kvSignalIntel;
+            ? Kvadblib.SignalEncoding.MOTOROLA
+            : Kvadblib.SignalEncoding.INTEL;
     }
 
     private static Kvadblib.SignalType ToSignalType(string valueType)
     {
         if (valueType != null && valueType.Equals("Signed", StringComparison.OrdinalIgnoreCase))
-            return Kvadblib.SignalType.kvSignalSigned;
+            return Kvadblib.SignalType.SIGNED;
         if (valueType != null && valueType.Equals("Float32", StringComparison.OrdinalIgnoreCase))
-            return Kvadblib.SignalType.kvSignalFloat;
+            return Kvadblib.SignalType.FLOATSINGLEPREC;
         if (valueType != null && valueType.Equals("Float64", StringComparison.OrdinalIgnoreCase))
-            return Kvadblib.SignalType.kvSignalDouble;
-        return Kvadblib.SignalType.kvSignalUnsigned;
+            return Kvadblib.SignalType.FLOATDOUBLEPREC;
+        return Kvadblib.SignalType.UNSIGNED;
     }
 
     private static bool HasJ1939MessageMarker(DbcMessage msg)
@@ -782,7 +782,7 @@ internal static class KvaDbLibSdkWriter
 
         if (isJ1939Message)
         {
-            flags |= Kvadblib.MESSAGE.kvMessageJ1939;
+            flags |= Kvadblib.MESSAGE.IS_J1939;
             flags |= Kvadblib.MESSAGE.kvMessageExtended;
         }
 
@@ -854,11 +854,11 @@ internal static class KvaDbLibSdkWriter
     {
         return (attributeType ?? string.Empty).Trim() switch
         {
-            "Integer" => Kvadblib.AttributeType.kvAttributetypeInteger,
+            "Integer" => Kvadblib.AttributeType.INT,
             "Hex" => HexAttributeType,
-            "Float" => Kvadblib.AttributeType.kvAttributetypeFloat,
-            "Enumeration" => Kvadblib.AttributeType.kvAttributetypeEnum,
-            "String" => Kvadblib.AttributeType.kvAttributetypeString,
+            "Float" => Kvadblib.AttributeType.FLOAT,
+            "Enumeration" => Kvadblib.AttributeType.ENUM,
+            "String" => Kvadblib.AttributeType.STRING,
             _ => throw new InvalidOperationException("Unsupported attribute definition type: " + attributeType)
         };
     }
@@ -867,18 +867,18 @@ internal static class KvaDbLibSdkWriter
     {
         return (attributeOwner ?? string.Empty).Trim() switch
         {
-            "Database" => Kvadblib.AttributeOwner.kvAttributeownerDatabase,
-            "Message" => Kvadblib.AttributeOwner.kvAttributeownerMessage,
-            "Node" => Kvadblib.AttributeOwner.kvAttributeownerNode,
-            "Signal" => Kvadblib.AttributeOwner.kvAttributeownerSignal,
-            "Environment" => Kvadblib.AttributeOwner.kvAttributeownerEnvironment,
+            "Database" => Kvadblib.AttributeOwner.DB,
+            "Message" => Kvadblib.AttributeOwner.MESSAGE,
+            "Node" => Kvadblib.AttributeOwner.NODE,
+            "Signal" => Kvadblib.AttributeOwner.SIGNAL,
+            "Environment" => Kvadblib.AttributeOwner.ENVVAR,
             _ => throw new InvalidOperationException("Unsupported attribute definition owner: " + attributeOwner)
         };
     }
 
     private static void Check(Kvadblib.Status status, string action)
     {
-        if (status == Kvadblib.Status.kvStatusOK)
+        if (status == Kvadblib.Status.OK)
             return;
 
         throw new InvalidOperationException(action + " failed: " + status);
