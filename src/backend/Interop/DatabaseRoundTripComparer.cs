@@ -742,12 +742,8 @@ internal static class DatabaseRoundTripComparer
             return leftInteger == rightInteger;
         }
 
-        if (double.TryParse(left, NumberStyles.Float | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                  NumberStyles.AllowLeadingSign,
-            CultureInfo.InvariantCulture, out var leftDouble) &&
-            double.TryParse(right, NumberStyles.Float | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                   NumberStyles.AllowLeadingSign,
-                CultureInfo.InvariantCulture, out var rightDouble))
+        if (double.TryParse(left, NumberStyles.Float, CultureInfo.InvariantCulture, out var leftDouble) &&
+            double.TryParse(right, NumberStyles.Float, CultureInfo.InvariantCulture, out var rightDouble))
         {
             return NumericEquals(leftDouble, rightDouble);
         }

@@ -619,8 +619,7 @@ internal static class KvaDbLibSdkReader
 
     private static bool ReadMessageIsJ1939(Kvadblib.MessageHnd msgHandle, List<DbcAttributeValue> attributes)
     {
-        Kvadblib.MESSAGE flags = default;
-        if (Kvadblib.GetMsgFlags(msgHandle, out flags) == Kvadblib.Status.OK && (flags & Kvadblib.MESSAGE.IS_J1939) == Kvadblib.MESSAGE.IS_J1939)
+        if (Kvadblib.GetMsgFlags(msgHandle, out Kvadblib.MESSAGE flags) == Kvadblib.Status.OK && (flags & Kvadblib.MESSAGE.IS_J1939) == Kvadblib.MESSAGE.IS_J1939)
         {
             return true;
         }

@@ -894,7 +894,7 @@ internal static class KvaDbLibSdkWriter
         var details = ex.ToString();
         if (ex.InnerException != null)
         {
-            details += " | Inner: " + ex.InnerException?.ToString();
+            details += " | Inner: " + ex.InnerException;
         }
 
         return details;
