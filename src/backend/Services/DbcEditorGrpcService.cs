@@ -111,7 +111,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<ListMessagesReply> ListMessages(ListMessagesRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var reply = new ListMessagesReply();
         reply.Messages.AddRange(db.Messages.Select(MapMessage));
         return Task.FromResult(reply);
@@ -119,7 +119,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<ListNodesReply> ListNodes(ListNodesRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var reply = new ListNodesReply();
         reply.Nodes.AddRange(db.Nodes.Select(MapNode));
         return Task.FromResult(reply);
@@ -127,7 +127,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<ListDatabaseAttributesReply> ListDatabaseAttributes(ListDatabaseAttributesRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var reply = new ListDatabaseAttributesReply();
         reply.Attributes.AddRange(MapAttributeValues(db.Attributes));
         return Task.FromResult(reply);
@@ -135,7 +135,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<ListAttributeDefinitionsReply> ListAttributeDefinitions(ListAttributeDefinitionsRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var reply = new ListAttributeDefinitionsReply();
         reply.AttributeDefinitions.AddRange(db.AttributeDefinitions.Select(MapAttributeDefinition));
         return Task.FromResult(reply);
@@ -150,7 +150,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<UpdateAttributeDefinitionReply> UpdateAttributeDefinition(UpdateAttributeDefinitionRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var requested = request.AttributeDefinition ?? new AttributeDefinitionDto();
         var originalName = (requested.OriginalName ?? string.Empty).Trim();
         var nextName = (requested.Name ?? string.Empty).Trim();
@@ -226,7 +226,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<UpdateMessageReply> UpdateMessage(UpdateMessageRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var existing = db.Messages.FirstOrDefault(m => m.Id == request.Message.Id && m.Name == request.Message.Name)
                        ?? db.Messages.FirstOrDefault(m => m.Id == request.Message.Id)
                        ?? db.Messages.FirstOrDefault(m => m.Name == request.Message.Name);
@@ -250,7 +250,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
 
     public override Task<UpdateNodeReply> UpdateNode(UpdateNodeRequest request, ServerCallContext context)
     {
-        var db = GetSession(request.SessionId);
+        var db = GetSessionDatabase(request.SessionId);
         var originalName = (request.Node?.OriginalName ?? string.Empty).Trim();
         var nextName = (request.Node?.Name ?? string.Empty).Trim();
 
@@ -437,7 +437,7 @@ public sealed class DbcEditorGrpcService : DbcEditorBackend.DbcEditorBase
         return DatabaseRoundTripComparer.TryCompare(left, right, out _);
     }
 
-    private static DbcDatabase GetSession(string sessionId)
+    private static DbcDatabase GetSessionDatabase(string sessionId)
     {
         return GetSessionState(sessionId).Database;
     }
